@@ -1,0 +1,30 @@
+/*
+ * Three enums with fixed explicit values naming console cards, console menus and connection link
+ * states.
+ */
+namespace FenroNor.Client;
+
+internal enum ConsoleCard
+{
+    Find = 0,
+    Join = 1,
+    Lobby = 2,
+    RankedSolo = 3,
+    UnrankedSolo = 4,
+    Replays = 5,
+}
+
+internal enum ConsoleMenu
+{
+    Main = 0,
+    Ranked = 1,
+    Lobby = 2,
+    Unranked = 3,
+}
+
+internal enum LinkState
+{
+    Disconnected = 0,
+    Connecting = 1,
+    Connected = 2,
+}
