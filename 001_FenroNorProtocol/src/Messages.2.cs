@@ -716,6 +716,9 @@ public sealed class MatchResumed : Message
 // the Manager closes the VERSION MISMATCH gap by timing out instead.
 public sealed class ModHello : Message
 {
+    /// <summary>The loopback port WKSR listens on for the mod unless either side is set otherwise.</summary>
+    public const int DefaultLinkPort = 47601;
+
     // Protocol revision 8 added the practice result, the search, the
     // connection check, and the queue map. A 7 peer decodes a race
     // finish that silently drops exactly the number they are here for,

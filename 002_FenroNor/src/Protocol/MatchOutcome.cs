@@ -3,7 +3,7 @@ namespace FenroNor.Protocol
   /// <summary>
   /// Values are single bits, leaving room to combine them.
   /// </summary>
-  public enum MatchOutcome : byte { Win = 1, Loss = 2, Aborted = 4 }
+  public enum MatchOutcome : byte { Win = 1, Loss = 2, Aborted = 4, Forfeit = 8 }
   public enum ErrorCode : byte
   {
     Unknown = 0,
