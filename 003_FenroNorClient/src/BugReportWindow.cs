@@ -38,6 +38,7 @@ internal sealed class BugReportContext
     /// When this is null, OnSend refuses to build a report at all.
     /// </summary>
     public byte[]? Token;
+    /// <summary>The client, build, mod, game and Windows versions, so they are never left to be typed.</summary>
     public string? Info;
     /// <summary>Returns the log to include, called on demand so it includes what
     /// happened after the window opened.</summary>

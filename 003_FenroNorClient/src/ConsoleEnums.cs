@@ -4,6 +4,7 @@
  */
 namespace FenroNor.Client;
 
+/// <summary>Which card of the console is selected.</summary>
 internal enum ConsoleCard
 {
     Find = 0,
@@ -14,6 +15,7 @@ internal enum ConsoleCard
     Replays = 5,
 }
 
+/// <summary>Which full-width sub screen the cards opened.</summary>
 internal enum ConsoleMenu
 {
     Main = 0,
@@ -22,6 +24,7 @@ internal enum ConsoleMenu
     Unranked = 3,
 }
 
+/// <summary>Connection state as reported to the UI.</summary>
 internal enum LinkState
 {
     Disconnected = 0,

@@ -20,12 +20,6 @@ using FenroNor.Protocol;
 
 namespace FenroNor.Client
 {
-    /// <summary>Which card of the console is selected.</summary>
-    enum ConsoleCard { Find, Join, Lobby, RankedSolo, UnrankedSolo, Replays }
-
-    /// <summary>Which full-width sub screen the cards opened.</summary>
-    enum ConsoleMenu { Main, Ranked, Lobby, Unranked }
-
     /// <summary>Everything the window shows, and everything a click can do.</summary>
     sealed class MainViewModel : ObservableObject
     {
@@ -227,7 +221,7 @@ namespace FenroNor.Client
             }
             if (!RankedModsAllowed("Ranked solo runs")) return;
             // A ranked run is on the ladder, so leave the other commitments first: a lobby, or a queue.
-            if (_phase == ClientPhase.InQueue)
+            if (_phase == ClientPhase.Searching)
             {
                 _server.Send(new QueueLeave());
                 _phase = ClientPhase.Idle;
@@ -276,7 +270,7 @@ namespace FenroNor.Client
         public bool IsRankedSoloSelected => _selected == ConsoleCard.RankedSolo;
         public bool IsUnrankedSoloSelected => _selected == ConsoleCard.UnrankedSolo;
         public bool IsReplaysSelected => _selected == ConsoleCard.Replays;
-        public string RankedTitle => _phase == ClientPhase.InQueue ? "SEARCHING" : "RANKED";
+        public string RankedTitle => _phase == ClientPhase.Searching ? "SEARCHING" : "RANKED";
 
         public ICommand ShortcutCommand { get; private set; } = null!;
         public string ShortcutText { get => _shortcutText; private set => Set(ref _shortcutText, value); }
@@ -451,7 +445,7 @@ namespace FenroNor.Client
         bool Solo => _practice != null || _rankedSolo;
 
         public ObservableCollection<BoardRowModel> BoardRows { get; } = new();
-        BoardKind _board = BoardKind.Solo;
+        BoardKind _board = BoardKind.SoloTime;
         string _boardSearch = "";
         string _boardSearchShown = "";
         string _boardStatus = "";
@@ -475,8 +469,8 @@ namespace FenroNor.Client
             // Opening the screen loads the first page of the board that was open last.
             LeaderboardsCommand = new RelayCommand(() => { OpenLeaderboards?.Invoke(); RequestBoard(0); }, null);
             BoardRatingCommand = new RelayCommand(() => ShowBoard(BoardKind.Rating), online);
-            BoardDuelCommand = new RelayCommand(() => ShowBoard(BoardKind.Duel), online);
-            BoardSoloCommand = new RelayCommand(() => ShowBoard(BoardKind.Solo), online);
+            BoardDuelCommand = new RelayCommand(() => ShowBoard(BoardKind.DuelTime), online);
+            BoardSoloCommand = new RelayCommand(() => ShowBoard(BoardKind.SoloTime), online);
             BoardUpCommand = new RelayCommand(() => RequestBoard(Math.Max(0, _boardOffset - BoardPageRows)),
                 () => online() && _boardOffset > 0);
             BoardDownCommand = new RelayCommand(() => RequestBoard(_boardOffset + BoardPageRows),
@@ -497,8 +491,8 @@ namespace FenroNor.Client
         }
 
         public bool IsRatingBoard => _board == BoardKind.Rating;
-        public bool IsDuelTimeBoard => _board == BoardKind.Duel;
-        public bool IsSoloTimeBoard => _board == BoardKind.Solo;
+        public bool IsDuelTimeBoard => _board == BoardKind.DuelTime;
+        public bool IsSoloTimeBoard => _board == BoardKind.SoloTime;
         public bool IsTimeBoard => _board != BoardKind.Rating;
         public string BoardValueHeader => _board == BoardKind.Rating ? "RATING" : "TIME";
         public string BoardDetailHeader => _board == BoardKind.Rating ? "RECORD" : "VERSION";
@@ -515,7 +509,7 @@ namespace FenroNor.Client
         public string BoardTitle => _board switch
         {
             BoardKind.Rating => "RANKED 1V1: RATING",
-            BoardKind.Duel => "RANKED 1V1: FASTEST TIME",
+            BoardKind.DuelTime => "RANKED 1V1: FASTEST TIME",
             _ => "RANKED SOLO: FASTEST TIME",
         };
         public string BoardRangeText
@@ -609,7 +603,7 @@ namespace FenroNor.Client
 
         void OnBoardNote(BoardNote note)
         {
-            var kind = note.Board == BoardKind.Duel ? "1v1" : "solo";
+            var kind = note.Board == BoardKind.DuelTime ? "1v1" : "solo";
             string line;
             if (!string.IsNullOrEmpty(note.Problem))
                 line = note.Problem;
@@ -1252,11 +1246,11 @@ namespace FenroNor.Client
                 OnMatchResult(new MatchResult
                 {
                     MatchId = _match.MatchId,
-                    Outcome = MatchOutcome.Cancelled,
+                    Outcome = MatchOutcome.Aborted,
                     YourTimeMs = -1, OpponentTimeMs = -1,
                     OldRating = _rating, NewRating = _rating,
                     Reason = "The connection to the match server was lost.",
-                    End = MatchEnd.Aborted,
+                    End = MatchEnd.Other,
                 });
                 return;
             }
@@ -1622,13 +1616,13 @@ namespace FenroNor.Client
         {
             if (_server == null || _link != LinkState.Connected || _phase == ClientPhase.InMatch) return;
             // A second press while queued leaves the queue.
-            if (_phase == ClientPhase.InQueue) { _server.Send(new QueueLeave()); _phase = ClientPhase.Idle; QueueText = ""; }
+            if (_phase == ClientPhase.Searching) { _server.Send(new QueueLeave()); _phase = ClientPhase.Idle; QueueText = ""; }
             else
             {
                 if (!RankedModsAllowed("Ranked matches")) return;
                 HasResult = false;
                 _searchStarted = DateTime.UtcNow;
-                _phase = ClientPhase.InQueue;
+                _phase = ClientPhase.Searching;
                 // Searching takes you out of any lobby: the server would
                 // drop both either way, so the screen must not keep a code
                 // that no longer points at anyone
@@ -1641,7 +1635,7 @@ namespace FenroNor.Client
 
         void UpdateFindTitle()
         {
-            FindTitle = _phase == ClientPhase.InQueue ? "SEARCHING" : "1V1";
+            FindTitle = _phase == ClientPhase.Searching ? "SEARCHING" : "1V1";
             Raise(nameof(RankedTitle));
         }
 
@@ -1855,7 +1849,7 @@ namespace FenroNor.Client
                 case LinkState.Connecting:
                     Status = "Connecting...";
                     StatusBrush = Theme.Warn;
-                    _phase = ClientPhase.Connecting;
+                    if (_phase != ClientPhase.InMatch) _phase = ClientPhase.Connecting;
                     break;
                 case LinkState.Connected:
                     Status = OnlineText();
@@ -2004,9 +1998,9 @@ namespace FenroNor.Client
                 case QueueStatus queue:
                     // A queue status during a match must not pull the phase out of InMatch.
                     if (_phase == ClientPhase.InMatch) break;
-                    if (queue.Queued && _phase != ClientPhase.InQueue)
+                    if (queue.Queued && _phase != ClientPhase.Searching)
                         _searchStarted = DateTime.UtcNow - TimeSpan.FromSeconds(queue.WaitSeconds);
-                    _phase = queue.Queued ? ClientPhase.InQueue : ClientPhase.Idle;
+                    _phase = queue.Queued ? ClientPhase.Searching : ClientPhase.Idle;
                     UpdateFindTitle();
                     if (!queue.Queued) QueueText = "";
                     break;
@@ -2196,7 +2190,7 @@ namespace FenroNor.Client
             else if (ranked && result.Outcome == MatchOutcome.Loss) _losses++;
             // Only a loss ending in death with no finish time counts as died. A forfeit or a
             // timeout is a loss without it.
-            bool died = result.End == MatchEnd.Died && result.YourTimeMs < 0 && result.Outcome == MatchOutcome.Loss;
+            bool died = result.End == MatchEnd.Death && result.YourTimeMs < 0 && result.Outcome == MatchOutcome.Loss;
             string title;
             if (result.Place > 0)
             {
@@ -2226,7 +2220,7 @@ namespace FenroNor.Client
             int change = result.NewRating - result.OldRating;
             // Cancelled matches and solo runs show no rating line. Party results say explicitly
             // that no rating changed.
-            string rating = result.Outcome == MatchOutcome.Cancelled || solo ? ""
+            string rating = result.Outcome == MatchOutcome.Aborted || solo ? ""
                 : result.Place > 0 ? "   Party match: no rating change"
                 : !ranked ? "   Friendly match: no rating change"
                 : $"   Rating {result.OldRating} > {result.NewRating} ({(change >= 0 ? "+" : "")}{change})";
@@ -2254,12 +2248,12 @@ namespace FenroNor.Client
             // A finish time counts only if the match was not cancelled. A death keeps the
             // recorder's own death time, or else the last game time, never below zero. Any other
             // ending keeps nothing.
-            if (result.YourTimeMs >= 0 && result.Outcome != MatchOutcome.Cancelled)
+            if (result.YourTimeMs >= 0 && result.Outcome != MatchOutcome.Aborted)
             {
                 finished = true;
                 endMs = result.YourTimeMs;
             }
-            else if (result.End == MatchEnd.Died)
+            else if (result.End == MatchEnd.Death)
             {
                 finished = false;
                 endMs = recorder.DiedMs >= 0 ? recorder.DiedMs : Math.Max(0, _gameMs);
@@ -2339,21 +2333,21 @@ namespace FenroNor.Client
         void OnServerError(ErrorMessage error)
         {
             Log($"Server: {error.Text}");
-            // Lobby errors go under the join card. For a BadRequest only text mentioning "lobby"
+            // Lobby errors go under the join card. For a ProtocolViolation only text mentioning "lobby"
             // counts.
-            if (error.Code == ErrorCode.LobbyNotFound || error.Code == ErrorCode.LobbyFull || error.Code == ErrorCode.LobbyExpired ||
-                error.Code == ErrorCode.LobbyBuildMismatch || (error.Code == ErrorCode.BadRequest && error.Text.Contains("lobby")))
+            if (error.Code == ErrorCode.LobbyNotFound || error.Code == ErrorCode.LobbyFull || error.Code == ErrorCode.LobbyUnavailable ||
+                error.Code == ErrorCode.LobbyBuildMismatch || (error.Code == ErrorCode.ProtocolViolation && error.Text.Contains("lobby")))
                 LobbyText = error.Text;
-            if (error.Code == ErrorCode.SteamRequired)
+            if (error.Code == ErrorCode.SteamLinkRequired)
             {
                 _phase = _link == LinkState.Connected ? ClientPhase.Idle : ClientPhase.Offline;
                 QueueText = "Link your Steam account first: press LINK STEAM under your name (only once).";
                 UpdateFindTitle();
                 PushStatus();
             }
-            if (error.Code == ErrorCode.NotAllowed)
+            if (error.Code == ErrorCode.ModsNotApproved)
             {
-                if (_phase == ClientPhase.InQueue)
+                if (_phase == ClientPhase.Searching)
                     _phase = _link == LinkState.Connected ? ClientPhase.Idle : ClientPhase.Offline;
                 QueueText = error.Text;
                 if (error.Text.Contains("lobby")) LobbyText = error.Text;
@@ -2362,20 +2356,20 @@ namespace FenroNor.Client
             }
             // For these refusals the connection stops and is not retried. RetryCommand opens again
             // once _server is null.
-            if (error.Code == ErrorCode.Outdated || error.Code == ErrorCode.Refused ||
-                error.Code == ErrorCode.NameRefused || error.Code == ErrorCode.SignupLimit)
+            if (error.Code == ErrorCode.VersionMismatch || error.Code == ErrorCode.BadToken ||
+                error.Code == ErrorCode.InvalidName || error.Code == ErrorCode.RegistrationLimited)
             {
                 _server?.Stop();
                 _server = null;
-                Status = error.Code == ErrorCode.NameRefused ? "Name refused"
-                    : error.Code == ErrorCode.Outdated ? "Update needed"
-                    : error.Code == ErrorCode.SignupLimit ? "Sign-up limit"
+                Status = error.Code == ErrorCode.InvalidName ? "Name refused"
+                    : error.Code == ErrorCode.VersionMismatch ? "Update needed"
+                    : error.Code == ErrorCode.RegistrationLimited ? "Sign-up limit"
                     : "Refused by the server";
                 StatusBrush = Theme.Bad;
                 Raise(nameof(IsOffline));
                 // A refused new name falls back to the name the server last welcomed and
                 // reconnects with it.
-                if (error.Code == ErrorCode.NameRefused && !string.IsNullOrEmpty(_welcomeName) && _welcomeName != _settings.Name)
+                if (error.Code == ErrorCode.InvalidName && !string.IsNullOrEmpty(_welcomeName) && _welcomeName != _settings.Name)
                 {
                     _settings.Name = _welcomeName;
                     _settings.Save();
@@ -2648,7 +2642,7 @@ namespace FenroNor.Client
             _soloSeedTyped = seed.HasValue;
             // Random upper bound is exclusive: seeds run from 1 to 99 999 999.
             int chosen = seed ?? new Random().Next(1, 100000000);
-            if (_phase == ClientPhase.InQueue)
+            if (_phase == ClientPhase.Searching)
             {
                 _server?.Send(new QueueLeave());
                 QueueText = "";
@@ -2748,7 +2742,7 @@ namespace FenroNor.Client
                 }
                 racer.Finished = entry.Status == RacerStatus.Finished;
                 racer.FinishMs = entry.Status == RacerStatus.Finished ? entry.TimeMs : -1;
-                racer.Out = entry.Status == RacerStatus.Died || entry.Status == RacerStatus.Left;
+                racer.Out = entry.Status == RacerStatus.Out || entry.Status == RacerStatus.Left;
                 racer.OutMs = entry.TimeMs;
                 progress.Add(racer);
             }
@@ -2760,7 +2754,7 @@ namespace FenroNor.Client
                 var entry = _roster.Find(r.Racer);
                 bool you = r.Racer == _roster.YourRacer;
                 string detail = r.Finished ? RaceFormat.Time(r.FinishMs, 1)
-                    : entry.Status == RacerStatus.Died ? $"died  {r.Levels} lv"
+                    : entry.Status == RacerStatus.Out ? $"died  {r.Levels} lv"
                     : entry.Status == RacerStatus.Left ? $"left  {r.Levels} lv"
                     : !_started ? entry.Status.ToString().ToLowerInvariant()
                     : r.OnShortcut ? $"shortcut  {r.Levels} lv"
@@ -2782,7 +2776,7 @@ namespace FenroNor.Client
             {
                 bool you = _roster != null && standing.Racer == _roster.YourRacer;
                 string detail = standing.Status == RacerStatus.Finished ? RaceFormat.Time(standing.TimeMs, 1)
-                    : standing.Status == RacerStatus.Died ? $"{(string.IsNullOrEmpty(standing.Note) ? "died" : standing.Note)}  {standing.Levels} lv"
+                    : standing.Status == RacerStatus.Out ? $"{(string.IsNullOrEmpty(standing.Note) ? "died" : standing.Note)}  {standing.Levels} lv"
                     : standing.Status == RacerStatus.Left ? $"left  {standing.Levels} lv"
                     : $"dnf  {standing.Levels} lv";
                 StandingsRows.Add(new StandingRow
@@ -2856,7 +2850,7 @@ namespace FenroNor.Client
         void CreateLobby()
         {
             if (_server == null || _link != LinkState.Connected || _phase == ClientPhase.InMatch) return;
-            if (_phase == ClientPhase.InQueue)
+            if (_phase == ClientPhase.Searching)
             {
                 _server.Send(new QueueLeave());
                 _phase = ClientPhase.Idle;
@@ -3039,7 +3033,7 @@ namespace FenroNor.Client
         {
             // Joining leaves a queue and any current lobby first, because the server would drop
             // them anyway.
-            if (_phase == ClientPhase.InQueue)
+            if (_phase == ClientPhase.Searching)
             {
                 _server!.Send(new QueueLeave());
                 _phase = ClientPhase.Idle;
@@ -3074,7 +3068,7 @@ namespace FenroNor.Client
         void PushStatus()
         {
             string info = MismatchText()
-                ?? (_phase == ClientPhase.InQueue ? "Searching for a match"
+                ?? (_phase == ClientPhase.Searching ? "Searching for a match"
                 : !_hasLobby || _lobbyState == null || _matchActive ? ""
                 : $"{(_lobbyState.Mode == MatchMode.Party ? "In a party lobby (" : "In a 1v1 lobby (")}{_lobbyState.Members.Count}/{_lobbyState.MaxPlayers})");
             ToMod(new ClientStatus { Phase = _phase, PlayerName = _playerName ?? "", Rating = _rating, Info = info });
@@ -3105,7 +3099,7 @@ namespace FenroNor.Client
             CheckLaunch();
             CheckGameGone();
             CheckReplayDownload();
-            if (_phase == ClientPhase.InQueue)
+            if (_phase == ClientPhase.Searching)
                 QueueText = "Searching for an opponent...  " + RaceFormat.Time((long)(now - _searchStarted).TotalMilliseconds, 0);
             // The order matters: a pause wins over the resume countdown, and that wins over the
             // race clock.
@@ -3145,7 +3139,7 @@ namespace FenroNor.Client
             }
             // Renaming is only open with no match, queue, lobby or held join, because a rename
             // reconnects.
-            CanRename = _phase != ClientPhase.InMatch && _phase != ClientPhase.InQueue && !_hasLobby && _pendingJoin == 0;
+            CanRename = _phase != ClientPhase.InMatch && _phase != ClientPhase.Searching && !_hasLobby && _pendingJoin == 0;
             Raise(nameof(CopyText));
             if (now >= _nextGameCheck)
             {
@@ -3223,7 +3217,7 @@ namespace FenroNor.Client
                 sb.AppendLine("Your time: " + (r.YourTimeMs >= 0 ? RaceFormat.Time(r.YourTimeMs, 2) : "-") +
                     (r.Practice ? "   best: " : "   opponent: ") +
                     (r.OpponentTimeMs >= 0 ? RaceFormat.Time(r.OpponentTimeMs, 2) : "-"));
-                if (r.Ranked && r.Outcome != MatchOutcome.Cancelled)
+                if (r.Ranked && r.Outcome != MatchOutcome.Aborted)
                     sb.AppendLine($"Rating: {r.OldRating} > {r.NewRating}");
                 if (r.Splits.Count > 0)
                 {
@@ -3356,7 +3350,7 @@ namespace FenroNor.Client
             }
             else if (_unapprovedCount == 0 && hadUnapproved)
             {
-                if (_phase != ClientPhase.InQueue) QueueText = "";
+                if (_phase != ClientPhase.Searching) QueueText = "";
                 if (_gameMods != null) Log("Every mod in your game is approved.");
             }
             // A local run already going is ended when a verdict shows unapproved mods and ALLOW
@@ -3501,16 +3495,5 @@ namespace FenroNor.Client
             Log($"{(row.Approved ? "Marked as not approved: " : "Marked as approved: ")}{row.Mod.Name} (every version).");
             _server.Send(new ModsRequest { Offset = _modsOffset, Count = ModPageRows });
         }
-    }
-
-    /// <summary>What the bug report dialog sends along with the player's report.</summary>
-    sealed class BugReportContext
-    {
-        public string Url = "";
-        public int PlayerId;
-        public byte[]? Token;
-        /// <summary>The client, build, mod, game and Windows versions, so they are never left to be typed.</summary>
-        public string Info = "";
-        public Func<string> SessionLog = () => "";
     }
 }

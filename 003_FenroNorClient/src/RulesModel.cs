@@ -55,37 +55,37 @@ internal sealed class RulesModel : ObservableObject
     {
         // Reads false in Party even when the stored bit is set, so switching back to Duel restores
         // the host's earlier choice.
-        get => BansAvailable && Has(MatchRules.Bans);
-        set => Flag(MatchRules.Bans, value);
+        get => BansAvailable && Has(MatchRules.ArtifactBans);
+        set => Flag(MatchRules.ArtifactBans, value);
     }
 
     public bool Curated
     {
-        get => (_rules & MatchRules.Curated) == MatchRules.Curated;
-        set { _rules = value ? _rules | MatchRules.Curated : _rules & ~MatchRules.Curated; RaiseAll(); }
+        get => (_rules & MatchRules.CuratedSeeds) == MatchRules.CuratedSeeds;
+        set { _rules = value ? _rules | MatchRules.CuratedSeeds : _rules & ~MatchRules.CuratedSeeds; RaiseAll(); }
     }
 
     public bool Food
     {
-        get => Has(MatchRules.Food);
-        set => Flag(MatchRules.Food, value);
+        get => Has(MatchRules.DeepStorageFood);
+        set => Flag(MatchRules.DeepStorageFood, value);
     }
 
     public bool Perks
     {
-        get => Has(MatchRules.Perks);
-        set => Flag(MatchRules.Perks, value);
+        get => Has(MatchRules.GuaranteedPerks);
+        set => Flag(MatchRules.GuaranteedPerks, value);
     }
 
     public bool Items
     {
-        get => Has(MatchRules.Items);
-        set => Flag(MatchRules.Items, value);
+        get => Has(MatchRules.GuaranteedItems);
+        set => Flag(MatchRules.GuaranteedItems, value);
     }
 
     /// <summary>The rules in effect: Party mode clears bans.</summary>
     public MatchRules Rules => _mode == MatchMode.Party
-        ? _rules & ~MatchRules.Bans
+        ? _rules & ~MatchRules.ArtifactBans
         : _rules;
 
     /// <summary>The full rule set the host last chose, including switches Party bypasses.</summary>

@@ -6,14 +6,6 @@ using FenroNor.Protocol;
 
 namespace FenroNor.Client;
 
-/// <summary>Connection state as reported to the UI.</summary>
-internal enum LinkState
-{
-    Connecting,
-    Connected,
-    Disconnected,
-}
-
 /// <summary>
 /// Maintains the client's TCP session with the match server: a background task,
 /// automatic reconnection with back-off, an application-level ping heartbeat, and a
@@ -179,7 +171,8 @@ internal sealed class ServerConnection
         }
     }
 
-    private static async Task WriteLoopAsync(Stream stream, Channel<byte[]> outbound, CancellationToken token)
+    /// <summary>Writes queued frames until the channel completes; ModBridge writes to the game the same way.</summary>
+    internal static async Task WriteLoopAsync(Stream stream, Channel<byte[]> outbound, CancellationToken token)
     {
         try
         {
