@@ -723,6 +723,7 @@ namespace FenroNor.Mod {
             else {
                 s.Phase = s.HasGo ? RacePhase.Countdown : RacePhase.Waiting;
                 GameBridge.FreezeWorld();
+                if (!s.ReadySent) SendReady(s);
             }
             ApplyHold(s);
         }
