@@ -160,7 +160,7 @@ namespace FenroNor.Client
 
             LaunchCommand = new RelayCommand(LaunchGame, null);
             ForfeitCommand = new RelayCommand(
-                () => { if (_matchActive) { ToHost(new PlayerForfeit()); Log(Solo ? "Run ended." : "Forfeit requested."); } },
+                () => { if (_matchActive) { bool solo = Solo; ToHost(new PlayerForfeit()); Log(solo ? "Run ended." : "Forfeit requested."); } },
                 () => _matchActive);
             DismissCommand = new RelayCommand(DismissMatch, () => HasMatch && !_matchActive);
             JoinLobbyCommand = new RelayCommand(JoinLobby, () => _phase != ClientPhase.InMatch && !string.IsNullOrWhiteSpace(_joinCode));
@@ -703,7 +703,7 @@ namespace FenroNor.Client
             { Log("Finish or end your current run first."); return; }
             Log($"Unranked run against {what}: seed {replay.Seed}, {RulesText.Describe(replay.Rules).ToLowerInvariant()}.");
             _soloAgainst = replay;
-            StartPractice(replay.Seed, new List<string>(replay.Bans ?? new List<string>()), replay.Rules, fromBox: false);
+            StartPractice(replay.Seed, (replay.Rules & MatchRules.ArtifactBans) != 0 ? new List<string>(replay.Bans ?? new List<string>()) : null, replay.Rules, fromBox: false);
         }
 
         // ---- Saved solo replays ----
@@ -1797,7 +1797,7 @@ namespace FenroNor.Client
             if (_server != null) return;
             _settings.Name = _playerName;
             _settings.Save();
-            _server = new ServerConnection(_endpoint.Host, _endpoint.Port, _endpoint.Tls, () => new ClientHello
+            var server = _server = new ServerConnection(_endpoint.Host, _endpoint.Port, _endpoint.Tls, () => new ClientHello
             {
                 PlayerId = _settings.PlayerId,
                 Token = _settings.TokenBytes(),
@@ -1806,7 +1806,7 @@ namespace FenroNor.Client
                 GameConnected = _mod.Connected,
             });
             _server.Received += OnServerThread;
-            _server.StateChanged += (state, reason) => _ui.BeginInvoke(() => OnLinkState(state, reason));
+            _server.StateChanged += (state, reason) => _ui.BeginInvoke(() => { if (server == _server) OnLinkState(state, reason); });
             _server.Start();
             Raise(nameof(IsOffline));
         }
@@ -2003,6 +2003,7 @@ namespace FenroNor.Client
                     _phase = queue.Queued ? ClientPhase.Searching : ClientPhase.Idle;
                     UpdateFindTitle();
                     if (!queue.Queued) QueueText = "";
+                    PushStatus();
                     break;
                 case MatchFound found:
                     OnMatchFound(found);
@@ -2091,7 +2092,7 @@ namespace FenroNor.Client
                 Raise(nameof(ForfeitText));
                 BansText = found.ArtifactBans ? "Artifact bans: waiting for both games" : "";
                 HasResult = false;
-                MatchState = found.ArtifactBans ? "Artifact bans (in the game)" : "Start your run in the game (F9 on the menu)";
+                MatchState = found.ArtifactBans ? "Artifact bans (in the game)" : $"Start your run in the game ({KeyReadyText} on the menu)";
                 Raise(nameof(IsPartyMatch));
                 Raise(nameof(ShowSplitTable));
             }
@@ -2359,8 +2360,7 @@ namespace FenroNor.Client
             if (error.Code == ErrorCode.VersionMismatch || error.Code == ErrorCode.BadToken ||
                 error.Code == ErrorCode.InvalidName || error.Code == ErrorCode.RegistrationLimited)
             {
-                _server?.Stop();
-                _server = null;
+                Disconnect();
                 Status = error.Code == ErrorCode.InvalidName ? "Name refused"
                     : error.Code == ErrorCode.VersionMismatch ? "Update needed"
                     : error.Code == ErrorCode.RegistrationLimited ? "Sign-up limit"
@@ -2707,12 +2707,12 @@ namespace FenroNor.Client
             switch (you.Status)
             {
                 case RacerStatus.Loading:
-                    MatchState = "Start your run in the game (F9 on the menu) to load the match world";
+                    MatchState = $"Start your run in the game ({KeyReadyText} on the menu) to load the match world";
                     break;
                 case RacerStatus.Loaded:
                     MatchState = _roster.ReadySecondsLeft >= 0
-                        ? "Ready check: press F9 in the game or READY here" + countdown
-                        : "Loaded. Press F9 or READY when you are ready";
+                        ? $"Ready check: press {KeyReadyText} in the game or READY here" + countdown
+                        : $"Loaded. Press {KeyReadyText} or READY when you are ready";
                     break;
                 case RacerStatus.Ready:
                     MatchState = $"Ready ({ready} of {present})" +
@@ -3204,13 +3204,13 @@ namespace FenroNor.Client
                 var r = _records[i];
                 sb.AppendLine($"=== Run {i + 1}  {r.When.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture)} ===");
                 if (r.Practice)
-                    sb.AppendLine("Unranked run" + (r.OpponentTimeMs >= 0 ? $" against your best of {RaceFormat.Time(r.OpponentTimeMs, 2)}" : "") +
+                    sb.AppendLine((r.RankedSolo ? "Ranked solo run" : "Unranked run") + (r.OpponentTimeMs >= 0 ? $" against your best of {RaceFormat.Time(r.OpponentTimeMs, 2)}" : "") +
                         (r.NewBest ? "   new best" : ""));
                 else if (r.Place == 0)
                     sb.AppendLine($"Opponent: {r.Opponent} ({r.OpponentRating})");
                 if (r.Place > 0) sb.AppendLine($"Party match: {Standings.Ordinal(r.Place)} of {r.Racers}");
                 sb.AppendLine($"Seed: {r.Seed}{(r.Competitive ? "   competitive rules" : "")}" +
-                    (r.Practice ? "   unranked solo" : r.Ranked ? "   ranked" : "   friendly (unranked)"));
+                    (r.Practice ? (r.RankedSolo ? "   ranked solo" : "   unranked solo") : r.Ranked ? "   ranked" : "   friendly (unranked)"));
                 if (r.Rules != null) sb.AppendLine($"Modifiers: {r.Rules}");
                 if (r.Bans != null) sb.AppendLine($"Artifact bans: {r.Bans}");
                 sb.AppendLine($"Result: {r.Title} - {r.Reason}");
