@@ -453,9 +453,9 @@ public static class CL_LocalizationManager
 {
     private static readonly Dictionary<string, string> DeathMessages = new Dictionary<string, string>
     {
-        ["basic"] = "You died.",
-        ["fall"] = "You fell to your death.",
-        ["crushed"] = "Crushed by the machinery.",
+        ["basic"] = "You died",
+        ["fall"] = "You fell to your death",
+        ["crushed"] = "Crushed by the machinery",
     };
 
     public static string GetLocalization(string table, string key) =>
@@ -473,17 +473,25 @@ public static class DarkMachineFunctions
     public static string GetVersionName(string prefix) => prefix + Application.version;
 }
 
-// The console reads its own keys: the back quote opens and closes it.
+// The console reads its own keys: the back quote opens and closes it, and a line entered while
+// it is open counts as a cheat command, so it sets hasCheated as the game does when one is used.
 public class CommandConsole : MonoBehaviour
 {
     public static bool hasCheated;
     internal static bool visible;
     public static bool IsConsoleVisible() => visible;
+    private string line = "";
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void LateUpdate()
     {
         if (Input.GetKeyDown(KeyCode.BackQuote)) visible = !visible;
+        if (!visible) return;
+        foreach (var ch in Input.inputString)
+        {
+            if (ch != '\r' && ch != '\n') line += ch;
+            else { if (line.Trim().Length > 0) hasCheated = true; line = ""; }
+        }
     }
 }
 

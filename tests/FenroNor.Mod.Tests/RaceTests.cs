@@ -34,7 +34,7 @@ public class RaceTests
 
         rig.Say("die fall");
         var died = rig.Wait<PlayerDied>();
-        Assert.Equal(("fall", "You fell to your death."), (died.Cause, died.Text));
+        Assert.Equal(("fall", "You fell to your death"), (died.Cause, died.Text));
         rig.Send(new MatchResult { MatchId = found.MatchId, Outcome = MatchOutcome.Loss, Reason = "Bob outlived you.", OldRating = 1500, NewRating = 1488 });
         rig.WaitHud("DEFEAT");
         Assert.Contains("Rating 1500 > 1488  (-12)", rig.Hud);

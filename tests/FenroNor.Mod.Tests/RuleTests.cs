@@ -76,7 +76,8 @@ public class RuleTests
         rig.Practice(900);
         rig.Race();
         Assert.False(GameData.Campaign.allowCheats);
-        CommandConsole.hasCheated = true;
+        rig.Say("BackQuote");
+        rig.Say("type noclip");
         rig.WaitHud("CHEATS DETECTED - THIS RUN WILL BE DISQUALIFIED");
         rig.Say("win");
         Assert.True(rig.Wait<PlayerFinished>().Cheated);
