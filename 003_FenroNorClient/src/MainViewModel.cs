@@ -2366,7 +2366,6 @@ namespace FenroNor.Client
                     : error.Code == ErrorCode.RegistrationLimited ? "Sign-up limit"
                     : "Refused by the server";
                 StatusBrush = Theme.Bad;
-                Raise(nameof(IsOffline));
                 // A refused new name falls back to the name the server last welcomed and
                 // reconnects with it.
                 if (error.Code == ErrorCode.InvalidName && !string.IsNullOrEmpty(_welcomeName) && _welcomeName != _settings.Name)
