@@ -35,7 +35,7 @@ public sealed class RunRecorder
         {
             // Once the cap is hit, every later event is dropped, including splits and attempts.
             // The death and cheat flags are not events, so they are still recorded.
-            if (_events.Count >= MaxEvents) return;
+            if (_events.Count >= MaxEvents && !(fromGame is PlayerFinished) && !(fromGame is PlayerDied)) return;
             switch (fromGame)
             {
                 case PlayerState state:

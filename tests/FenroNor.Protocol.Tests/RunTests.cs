@@ -35,6 +35,13 @@ public class RunTests
         Assert.Equal(34, back.Replay.Count(e => e.Value is OpponentState));
         Assert.IsType<OpponentFinished>(back.Replay[^1].Value);
         Assert.Equal(back.Replay.Select(e => e.Key).OrderBy(k => k), back.Replay.Select(e => e.Key));
+
+        // A recorder full of events still takes the death and the cheat flag.
+        var full = new RunRecorder();
+        for (int i = 0; i < 200_000; i++) full.Add(new AttemptStarted { Attempt = 2, RaceTimeMs = i });
+        full.Add(new PlayerDied { Attempt = 2, RaceTimeMs = 7 });
+        full.Add(new PlayerFinished { Attempt = 2, RaceTimeMs = 9, Cheated = true });
+        Assert.Equal((7, true), (full.DiedMs, full.Cheated));
     }
 
     [Fact]
