@@ -151,7 +151,7 @@ internal sealed class PracticeRecorder
         lock (_gate)
         {
             // A deranged run must not grow until the process runs out of memory.
-            if (_events.Count >= PracticeRecording.MaxEvents - 1)
+            if (_events.Count >= PracticeRecording.MaxEvents - 1 && fromGame is not (PlayerFinished or PlayerDied))
             {
                 return;
             }
@@ -348,7 +348,7 @@ internal sealed class PracticeHost
                 OnDied(died);
                 break;
             case PlayerForfeit:
-                End(MatchOutcome.Cheated, -1, "Practice run ended.", MatchEnd.Normal);
+                End(MatchOutcome.Loss, -1, "Practice run ended.", MatchEnd.Normal);
                 break;
         }
     }

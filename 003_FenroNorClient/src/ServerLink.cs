@@ -133,7 +133,7 @@ internal sealed class ServerConnection
             }
             catch (Exception e)
             {
-                reason = _silent ? "The server stopped responding." : Describe(e, stage);
+                reason = _silent && stage == Stage.Session ? "The server stopped responding." : Describe(e, stage);
             }
 
             Raise(LinkState.Disconnected, reason);

@@ -199,6 +199,7 @@ internal sealed class VoiceEngine : IDisposable
         Disconnect();
         // A port of 0 or less means the server offers no voice, and the engine stays disconnected.
         if (hello.Port <= 0) return;
+        UdpClient? udp = null;
         try
         {
             // Resolve as the control connection resolved so both sockets
@@ -207,7 +208,7 @@ internal sealed class VoiceEngine : IDisposable
             var ip = Dns.GetHostAddresses(host)
                 .OrderBy(a => a.AddressFamily == AddressFamily.InterNetwork ? 0 : 1)
                 .First();
-            var udp = new UdpClient(ip.AddressFamily);
+            udp = new UdpClient(ip.AddressFamily);
             // Windows reports ICMP port-unreachable back onto the socket;
             // with no server listening that read raises and kills the
             // receive loop unless the reporting is turned off.
@@ -235,6 +236,7 @@ internal sealed class VoiceEngine : IDisposable
         {
             _log("Voice chat could not reach the server: " + e.Message);
             Disconnect();
+            udp?.Dispose(); // a socket that failed before it was stored in _link
         }
     }
 
@@ -602,9 +604,10 @@ internal sealed class VoiceEngine : IDisposable
             var yaw = me[3] * Math.PI / 180;
             var fx = Math.Cos(yaw);
             var fz = -Math.Sin(yaw);
-            // This is the sine of the angle between the facing direction and the source, measured
-            // on the ground plane, in -1..1. A yaw of 0 faces +x, so a source straight ahead or
-            // straight behind gives 0 and plays centred.
+            // The yaw is the game's heading: a yaw of 0 faces +z, so (fx, fz) points to the
+            // listener's right. This is the sine of the angle between the facing direction and the
+            // source, measured on the ground plane, in -1..1; a source straight ahead or straight
+            // behind gives 0 and plays centred.
             pan = (dx * fx + dz * fz) / flat;
             // A source behind is kept a little quieter, so front and
             // back can be told apart.
