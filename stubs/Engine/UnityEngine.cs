@@ -251,11 +251,11 @@ namespace UnityEngine
             if (worldPositionStays) position = world;
         }
 
-        public void SetAsFirstSibling()
+        public void SetSiblingIndex(int index)
         {
             if (_parent == null) return;
             _parent.Children.Remove(this);
-            _parent.Children.Insert(0, this);
+            _parent.Children.Insert(Math.Min(index, _parent.Children.Count), this);
         }
     }
 
@@ -269,7 +269,6 @@ namespace UnityEngine
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
         public static Vector2 zero => new Vector2(0f, 0f);
-        public static Vector2 down => new Vector2(0f, -1f);
         public float sqrMagnitude => x * x + y * y;
 
         public void Normalize()

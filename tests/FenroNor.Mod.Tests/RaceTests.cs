@@ -108,6 +108,9 @@ public class RaceTests
         var pool = rig.Wait<BanReady>().Pool;
         Assert.Equal(4, pool.Count);
         rig.WaitHud("YOUR BAN: press 1-4");
+        // The row under the cursor draws over the ban screen's dark panel.
+        var panels = Resources.FindObjectsOfTypeAll<Image>().Where(p => p.enabled && p.name == "Panel").ToList();
+        Assert.True(panels.Single(p => p.color.a == 0.3f).transform.GetSiblingIndex() > panels.Single(p => p.color.a == 0.72f).transform.GetSiblingIndex());
         rig.Say("2");
         Assert.Equal(pool[1], rig.Wait<BanPick>().Item);
         rig.Until(() => rig.Hud.Contains("BANNED BY ANN") && rig.Hud.Contains("YOUR BAN"));

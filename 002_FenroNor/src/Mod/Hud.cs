@@ -877,8 +877,9 @@ namespace FenroNor.Mod
             // direction makes the arrow point toward the rival's real side.
             if (screen.z < 0) dir = -dir;
             // A rival straight behind projects near the center and gives no direction. Pointing
-            // down stands in, and Normalize then has a nonzero vector to work on.
-            if (dir.sqrMagnitude < 1f) dir = Vector2.down;
+            // down (canvas y runs down) stands in, and Normalize then has a nonzero vector to
+            // work on.
+            if (dir.sqrMagnitude < 1f) dir = new Vector2(0f, 1f);
             dir.Normalize();
 
             // Horizontally the arrow reaches 50 units from the side edges. Vertically it is held
@@ -1197,8 +1198,8 @@ namespace FenroNor.Mod
             {
                 var go = new GameObject("Panel", typeof(RectTransform));
                 go.transform.SetParent(_canvas, false);
-                // Behind the text that later draws into the same canvas.
-                go.transform.SetAsFirstSibling();
+                // Above the earlier panels, behind the text that later draws into the same canvas.
+                go.transform.SetSiblingIndex(_panels.Count);
                 panel = go.AddComponent<Image>();
                 panel.raycastTarget = false;
                 Place(panel.rectTransform);

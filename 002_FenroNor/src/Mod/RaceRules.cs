@@ -205,7 +205,12 @@ namespace FenroNor.Mod
             {
                 UnityEngine.Object.Destroy(_root);
             }
+            if (_material != null)
+            {
+                UnityEngine.Object.Destroy(_material);
+            }
             _root = null;
+            _material = null;
         }
 
         private void SetVisible(bool visible)

@@ -122,7 +122,8 @@ namespace FenroNor.Mod
           if (Rolls(callee, cache, depth + 1)) { rolls = true; break; }
         }
       }
-      cache[method] = rolls;
+      // A "no" found below the top is cut short by the depth limit, so only the top keeps it.
+      if (rolls || depth == 0) cache[method] = rolls; else cache.Remove(method);
       return rolls;
     }
 
