@@ -120,7 +120,7 @@ namespace FenroNor.Protocol
         /// </summary>
         private static byte Check(byte[] data, int length)
         {
-            uint hash = 2166136261;  // FNV-1a, one byte out
+            uint hash = Fnv1a.Offset;  // FNV-1a, one byte out
             for (int i = 0; i < length; i++) { hash ^= data[i]; hash *= 16777619; }
             return (byte)(hash ^ (hash >> 8) ^ (hash >> 16) ^ (hash >> 24));
         }

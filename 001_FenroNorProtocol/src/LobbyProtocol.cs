@@ -69,7 +69,7 @@ namespace FenroNor.Protocol
             {
                 LobbyId = r.ReadUInt32(),
                 Mode = ProtocolChecks.LobbyMode(r.ReadByte()),
-                Rules = (MatchRules)(r.ReadByte() & 15),
+                Rules = (MatchRules)r.ReadByte() & MatchRules.All,
                 MaxPlayers = r.ReadByte(),
                 YouAreHost = r.ReadBool(),
                 Racing = r.ReadBool(),

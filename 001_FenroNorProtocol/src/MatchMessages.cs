@@ -108,14 +108,12 @@ public sealed class MatchFound : Message
     {
         get => (Rules & MatchRules.ArtifactBans) != 0;
         // Sets or clears only the ArtifactBans bit and leaves the other rule bits as they are.
-        set => Rules = value
-            ? (MatchRules)((byte)Rules | (byte)MatchRules.ArtifactBans)
-            : (MatchRules)((byte)Rules & ~(byte)MatchRules.ArtifactBans);
+        set => Rules = value ? Rules | MatchRules.ArtifactBans : Rules & ~MatchRules.ArtifactBans;
     }
     public MatchMode Mode;
     public bool Party => Mode == MatchMode.Party;
     public int PlayerCount = 2;
-    // Your racer for THIS match (issue #22). Sent on every find,
+    // Your racer for THIS match. Sent on every find,
     // including rejoining a match you were dropped from.
     public byte YourRacer;
     // Seconds from now until the match actually starts. Everyone
@@ -158,7 +156,7 @@ public sealed class MatchFound : Message
         Attempt = r.ReadInt32(),
         GraceSeconds = r.ReadInt32(),
         Ranked = r.ReadBool(),
-        Rules = (MatchRules)(r.ReadByte() & 15),
+        Rules = (MatchRules)r.ReadByte() & MatchRules.All,
         Mode = ProtocolChecks.Mode(r.ReadByte()),
         YourRacer = r.ReadByte(),
         PlayerCount = r.ReadInt32(),
@@ -185,7 +183,7 @@ public sealed class LobbyCreate : Message
     {
         GameBuild = r.ReadString(32),
         Mode = ProtocolChecks.LobbyMode(r.ReadByte()),
-        Rules = (MatchRules)(r.ReadByte() & 15),
+        Rules = (MatchRules)r.ReadByte() & MatchRules.All,
         AllowUnapproved = r.ReadBool(),
     };
 }
@@ -711,7 +709,7 @@ public sealed class MatchResumed : Message
     };
 }
 
-// Issue #85. First message a mod sends, and its first reply is a
+// First message a mod sends, and its first reply is a
 // ClientStatus. A game too old to know this message goes silent, and
 // the Manager closes the VERSION MISMATCH gap by timing out instead.
 public sealed class ModHello : Message
@@ -751,7 +749,7 @@ public sealed class ModHello : Message
 // thing that tells people how to unstick themselves, without the wire
 // format growing a reason field that needs versioning.
 //
-// Additive: new phases, never changed numbers (issue #84 decision 15).
+// Additive: new phases, never changed numbers.
 public sealed class ClientStatus : Message
 {
     /// <summary>
@@ -812,7 +810,7 @@ public sealed class RacePaused : Message
     };
 }
 
-// Practice race over, one player's boards. Revision 8 (issue #80).
+// Practice race over, one player's boards. Revision 8.
 public sealed class PracticeMark : Message
 {
     public Guid MatchId;
@@ -858,7 +856,7 @@ public sealed class PracticeRestart : Message
     };
 }
 
-// Revision 8 (issue #80).
+// Revision 8.
 public sealed class RaceResumed : Message
 {
     public Guid MatchId;
@@ -970,13 +968,13 @@ public sealed class LoadedMods : Message
         // Ceiling division, with an empty listing forced to one part. Example: 9 mods at 4 per
         // part gives (9 + 3) / 4 = 3 parts holding 4, 4 and 1. 0 mods gives 1 empty part. 200 mods
         // is cut to 128, giving 32 parts, which is exactly MaxParts.
-        int parts_total = shown == 0 ? 1 : (shown + MaxPerPart - 1) / MaxPerPart;
+        int partCount = shown == 0 ? 1 : (shown + MaxPerPart - 1) / MaxPerPart;
 
-        for (int part = 0; part < parts_total; part++)
+        for (int part = 0; part < partCount; part++)
         {
-            // The byte casts are exact here, because parts_total is at most MaxMods / MaxPerPart =
+            // The byte casts are exact here, because partCount is at most MaxMods / MaxPerPart =
             // 32.
-            var m = new LoadedMods { Part = (byte)part, Parts = (byte)parts_total, Cut = cut };
+            var m = new LoadedMods { Part = (byte)part, Parts = (byte)partCount, Cut = cut };
             // The i < shown bound stops the last part at the truncation point, so entries past
             // MaxMods are never sent.
             for (int i = part * MaxPerPart; i < shown && i < (part + 1) * MaxPerPart; i++)
@@ -1029,7 +1027,7 @@ public sealed class ModsRequest : Message
     /// <summary>
     /// The default asks for a full page.
     /// </summary>
-    public byte Count = (byte)MaxRows;
+    public byte Count = MaxRows;
     public override MessageType Type => MessageType.ModsRequest;
     public override void Write(PacketWriter w) { w.WriteInt32(Offset); w.WriteByte(Count); }
     public static ModsRequest Read(PacketReader r)

@@ -90,7 +90,7 @@ public sealed class VoiceHello : Message
 {
     public int Port;
     /// <summary>The relay key, 16 bytes.</summary>
-    public byte[] Key = new byte[16];
+    public byte[] Key = new byte[VoiceWire.KeyLength];
     /// <summary>The token this client presents to the relay.</summary>
     public ulong Token;
     /// <summary>The relay's hearing range.</summary>
@@ -101,7 +101,7 @@ public sealed class VoiceHello : Message
     public override void Write(PacketWriter w)
     {
         w.WriteInt32(Port);
-        w.WriteFixedBytes(Key, 16);
+        w.WriteFixedBytes(Key, VoiceWire.KeyLength);
         // The ulong is cast to long for the wire, and the bit pattern survives the round trip.
         w.WriteInt64((long)Token);
         w.WriteInt32(RangeMeters);
@@ -110,7 +110,7 @@ public sealed class VoiceHello : Message
     public static VoiceHello Read(PacketReader r) => new VoiceHello
     {
         Port = r.ReadInt32(),
-        Key = r.ReadFixedBytes(16),
+        Key = r.ReadFixedBytes(VoiceWire.KeyLength),
         Token = (ulong)r.ReadInt64(),
         RangeMeters = r.ReadInt32()
     };

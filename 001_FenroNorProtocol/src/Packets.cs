@@ -16,13 +16,13 @@ namespace FenroNor.Protocol
         public override void Write(PacketWriter w)
         {
             // A null id goes out as an empty string, so a reader always gets a length prefix.
-            w.WriteString(Id ?? "", 64);
+            w.WriteString(Id ?? "", ModEntry.MaxIdLength);
             w.WriteBool(Approved);
         }
 
         public static ModMark Read(PacketReader r)
         {
-            return new ModMark { Id = r.ReadString(64), Approved = r.ReadBool() };
+            return new ModMark { Id = r.ReadString(ModEntry.MaxIdLength), Approved = r.ReadBool() };
         }
     }
 

@@ -60,7 +60,7 @@ namespace FenroNor.Protocol
         public override void Write(PacketWriter w)
         {
             w.WriteGuid(MatchId);
-            w.WriteByte((byte)YourRacer);
+            w.WriteByte(YourRacer);
             w.WriteInt32(ReadySecondsLeft);
             // Fifteen matches ProtocolChecks.Count on the reading side; change both together.
             if (Racers.Count > 15)
@@ -71,7 +71,7 @@ namespace FenroNor.Protocol
             w.WriteByte((byte)Racers.Count);
             foreach (RosterEntry entry in Racers)
             {
-                w.WriteByte((byte)entry.Racer);
+                w.WriteByte(entry.Racer);
                 w.WriteString(entry.Name, 24);
                 w.WriteInt32(entry.Rating);
                 w.WriteByte((byte)entry.Status);
@@ -135,7 +135,7 @@ namespace FenroNor.Protocol
             for (int i = 0; i < count; i++)
             {
                 Standing standing = list[i];
-                w.WriteByte((byte)standing.Racer);
+                w.WriteByte(standing.Racer);
                 w.WriteString(standing.Name, 24);
                 // Place is a byte on the wire, so places above 255 wrap.
                 w.WriteByte((byte)standing.Place);

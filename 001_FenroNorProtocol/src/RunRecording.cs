@@ -242,7 +242,7 @@ namespace FenroNor.Protocol
             // Before v4 the run keeps the default Ranked rules and an empty ban list.
             if (version >= 4)
             {
-                result.Rules = (MatchRules)(r.ReadInt32() & 15);
+                result.Rules = (MatchRules)r.ReadInt32() & MatchRules.All;
                 int bans = r.ReadByte();
                 if (bans > MaxBans)
                 {
