@@ -285,7 +285,7 @@ namespace FenroNor.Mod
             {
                 return 0;
             }
-            uint hash = Fnv1a.Add(2166136261u, 3);
+            uint hash = Fnv1a.Add(Fnv1a.Offset, RaceGuarantees.RulesVersion);
             // The rule set and artifact bans are folded in before any levels. Peers on different
             // rules therefore mismatch even on an identical layout.
             hash = Fnv1a.Add(hash, (int)(byte)RaceGuarantees.Rules);

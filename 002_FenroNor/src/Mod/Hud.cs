@@ -851,7 +851,7 @@ namespace FenroNor.Mod
                     + "  " + iDistance + " m" + (iRise != 0 ? ", " + Mathf.Abs(iRise) + " m " + (iRise > 0 ? "above" : "below") : "");
             }
             string text = rival.MarkerText;
-            Color color = talking ? new Color(1f, 0.85f, 0.4f, 1f) : new Color(0.7f, 0.9f, 1f, 0.95f);
+            Color color = talking ? SpeakerLit : new Color(0.7f, 0.9f, 1f, 0.95f);
 
             // Canvas units, not screen pixels: the canvas is scaled to _vh in height.
             float scale = _vh / Screen.height;
@@ -983,18 +983,18 @@ namespace FenroNor.Mod
             }
 
             int shown = 0;
-            int maxShown = chat.Typing ? 14 : 8;
+            int maxShown = chat.Typing ? 14 : ChatBox.ShownLines;
             // Walks newest first and stops at the first line past 14 s. Lines must be stored in
             // arrival order, or newer ones behind an old one would be skipped.
             for (int i = chat.Lines.Count - 1; i >= 0 && shown < maxShown; i--)
             {
                 ChatBox.Line line = chat.Lines[i];
                 float age = now - line.At;
-                if (!chat.Typing && age > 14f) break;
+                if (!chat.Typing && age > ChatBox.LineSeconds) break;
 
                 // Each line fades over its final 1.5 s: fully visible until 12.5 s old, gone at
                 // 14. While typing, every line is fully opaque.
-                float fade = chat.Typing ? 1f : Mathf.Clamp01((14f - age) / 1.5f);
+                float fade = chat.Typing ? 1f : Mathf.Clamp01((ChatBox.LineSeconds - age) / 1.5f);
                 Color color = line.System ? Warning : Neutral;
                 color.a = fade;
                 string text = line.System ? line.Text : line.From + ": " + line.Text;

@@ -47,7 +47,7 @@ namespace FenroNor.Mod {
         private void Awake() { Current = this; }
 
         private void Start() {
-            _link = new LocalLink(RaceConfig.LinkPort.Value, "0.9.1", GameBridge.GameVersion());
+            _link = new LocalLink(RaceConfig.LinkPort.Value, PluginInfo.Version, GameBridge.GameVersion());
             _link.Start();
             SceneManager.sceneLoaded += OnSceneLoaded;
         }
@@ -115,7 +115,7 @@ namespace FenroNor.Mod {
                 return _clientStatus.Info;
             // Or it cannot read what we send.
             if (_link.SawUnreadable)
-                return "VERSION MISMATCH: this WK Race mod (0.9.1) cannot read what WKSR sends. Install the same version of both.";
+                return "VERSION MISMATCH: this WK Race mod (" + PluginInfo.Version + ") cannot read what WKSR sends. Install the same version of both.";
             return null;
         }
 
@@ -676,7 +676,7 @@ namespace FenroNor.Mod {
             var gamemode = CL_GameManager.gamemode;
             // Only the Campaign gamemode is a race world; anything else stays out of race rules
             // and splits.
-            if (gamemode == null || !string.Equals(gamemode.gamemodeName, "Campaign", StringComparison.OrdinalIgnoreCase)) {
+            if (gamemode == null || !string.Equals(gamemode.gamemodeName, GameBridge.CampaignModeName, StringComparison.OrdinalIgnoreCase)) {
                 _hud.Toast("Matches are played on the Campaign gamemode.", Hud.DeltaColor(1), 6f);
                 return;
             }
@@ -882,7 +882,7 @@ namespace FenroNor.Mod {
 
         // Back to the main menu while the match is still on. Say so.
         private void OnSceneLoaded(Scene scene, LoadSceneMode mode) {
-            if (scene.name != "Main-Menu") return;
+            if (scene.name != GameBridge.MenuScene) return;
             RaceRules.InRaceWorld = false;
             GameBridge.ClearFreezeFlags();
             ClearGhosts(_session);

@@ -177,7 +177,7 @@ namespace FenroNor.Mod
     {
       // Rounding to whole units keeps tiny float differences from changing the seed.
       var origin = GameBridge.ToShared(level.transform.position);
-      var identity = Fnv1a.Add(2166136261u, level.levelName);
+      var identity = Fnv1a.Add(Fnv1a.Offset, level.levelName);
       identity = Fnv1a.Add(identity, Mathf.RoundToInt(origin.x));
       identity = Fnv1a.Add(identity, Mathf.RoundToInt(origin.y));
       identity = Fnv1a.Add(identity, Mathf.RoundToInt(origin.z));
