@@ -1,15 +1,8 @@
 using System;
 using System.Globalization;
-using System.Net.Sockets;
-using System.Threading;
-using BepInEx;
-using BepInEx.Configuration;
 using HarmonyLib;
-using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using UnityEngine.UI;
-using FenroNor.Mod;
 using FenroNor.Protocol;
 
 namespace FenroNor.Mod
@@ -288,7 +281,7 @@ namespace FenroNor.Mod
             uint hash = Fnv1a.Add(Fnv1a.Offset, RaceGuarantees.RulesVersion);
             // The rule set and artifact bans are folded in before any levels. Peers on different
             // rules therefore mismatch even on an identical layout.
-            hash = Fnv1a.Add(hash, (int)(byte)RaceGuarantees.Rules);
+            hash = Fnv1a.Add(hash, (int)RaceGuarantees.Rules);
             foreach (string line in ArtifactBans.Current())
             {
                 hash = Fnv1a.Add(hash, line);

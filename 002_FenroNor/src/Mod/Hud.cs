@@ -367,7 +367,7 @@ namespace FenroNor.Mod
             {
             // The header text is cached until what it shows changes.
             const float pw = 340;
-            UnityEngine.Color oppColor = s.OpponentFinished ? Behind : Dim;
+            Color oppColor = s.OpponentFinished ? Behind : Dim;
             // Packs what the header shows into one key, so the text is rebuilt only when one of
             // these changes. XOR binds looser than shift, so the parts are: rating at bit 34 and
             // up, finish time plus one at bit 3 and up, three flag bits at 4, 2 and 1, and
@@ -376,7 +376,7 @@ namespace FenroNor.Mod
             // << 3) = (1500 << 34) ^ 480008.
             long hKey = (long)s.OpponentRating << 34 ^ (long)(s.OpponentFinished ? s.OpponentFinishMs + 1 : 0) << 3
                 ^ (s.Practice ? 4 : 0) ^ (s.Ranked ? 2 : 0) ^ (s.PracticeBestMs >= 0 ? 1 : 0)
-                ^ (s.RankedSolo ? unchecked((long)0x4000000000000000) : 0);
+                ^ (s.RankedSolo ? 0x4000000000000000 : 0);
             if (!_header.Is(s.OpponentName, s.PracticeBestText, hKey))
             {
                 string h = s.Practice
@@ -449,7 +449,7 @@ namespace FenroNor.Mod
                 string level = GameBridge.LevelNameAhead(1);
                 SplitRecord oppAtNext = string.IsNullOrEmpty(level) ? null : s.FindOpponentAt(s.NextKey(level));
 
-                Panel(x, y, pw340(), 23, CurrentRow);
+                Panel(x, y, 340, 23, CurrentRow);
                 Label(x + 6, y, 180, 23, Labels.Short(level), 16, Color.white, TextAlignmentOptions.Left);
                 // Shown only once the clock has passed the opponent's time at this split. From
                 // then on the racer is certainly behind there, so it is always the strong red.
@@ -505,8 +505,6 @@ namespace FenroNor.Mod
                 Label(x + 6, y + 8, 140, 20, _attempt.Text, 13, Dim, TextAlignmentOptions.Left);
             }
         }
-
-        private static float pw340() { return 340f; }
 
         // Party races are won on position, so the overlay leads with it: your
         // place, then the gaps to the racers around you for a few seconds.

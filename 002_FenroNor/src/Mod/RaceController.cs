@@ -1012,7 +1012,7 @@ namespace FenroNor.Mod {
             _link.Send(new BanPick { MatchId = s.MatchId, Item = item });
         }
 
-        private static int FirstBannable(FenroNor.Protocol.BanState state, int from, int step) {
+        private static int FirstBannable(BanState state, int from, int step) {
             int n = state.Pool.Count;
             for (int i = 0; i < n; i++) {
                 // Double modulo keeps the index in range when stepping backwards: with 5 entries,

@@ -1,10 +1,5 @@
 using System;
-using System.Net.Sockets;
-using HarmonyLib;
-using TMPro;
 using UnityEngine;
-using UnityEngine.SceneManagement;
-using UnityEngine.UI;
 using FenroNor.Protocol;
 
 namespace FenroNor.Mod
@@ -68,13 +63,13 @@ namespace FenroNor.Mod
         private const float HideBelowDistance = 0.8f;
         private const float FadeBelowDistance = 2.2f;
 
-        private UnityEngine.GameObject _root;
-        private UnityEngine.Transform _head;
-        private UnityEngine.Transform _body;
-        private UnityEngine.Transform _nose;
-        private UnityEngine.Transform _leftHand;
-        private UnityEngine.Transform _rightHand;
-        private UnityEngine.Material _material;
+        private GameObject _root;
+        private Transform _head;
+        private Transform _body;
+        private Transform _nose;
+        private Transform _leftHand;
+        private Transform _rightHand;
+        private Material _material;
 
         private bool _hasTarget;
         private float _lastUpdate;
@@ -235,7 +230,7 @@ namespace FenroNor.Mod
                 return false;
             }
             _material = new Material(shader) { hideFlags = HideFlags.HideAndDontSave };
-            _root = new UnityEngine.GameObject("FenroNor Ghost") { hideFlags = HideFlags.HideAndDontSave };
+            _root = new GameObject("FenroNor Ghost") { hideFlags = HideFlags.HideAndDontSave };
             // With HideAndDontSave plus DontDestroyOnLoad, the ghost survives scene loads. It goes
             // away only through Destroy.
             UnityEngine.Object.DontDestroyOnLoad(_root);
@@ -249,7 +244,7 @@ namespace FenroNor.Mod
 
         private Transform Part(PrimitiveType type, Vector3 scale)
         {
-            UnityEngine.GameObject go = UnityEngine.GameObject.CreatePrimitive(type);
+            GameObject go = GameObject.CreatePrimitive(type);
             go.hideFlags = HideFlags.HideAndDontSave;
             Collider col = go.GetComponent<Collider>();
             if (col != null)

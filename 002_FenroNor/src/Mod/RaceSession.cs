@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using FenroNor.Protocol;
-using RacePhase = FenroNor.Mod.RacePhase;
 using Time = UnityEngine.Time;
 
 namespace FenroNor.Mod
