@@ -68,9 +68,9 @@ namespace FenroNor.Mod
             double ms = gm.GetGameTime() * 1000.0;
             // The value is clamped to [0, int.MaxValue] before the cast, because casting an
             // out-of-range double to int is not defined to saturate.
-            int cleared = ms <= 0 ? 0 : (ms >= int.MaxValue ? int.MaxValue : (int)ms);
-            _lastGameMs = cleared;
-            return cleared;
+            int clamped = ms <= 0 ? 0 : (ms >= int.MaxValue ? int.MaxValue : (int)ms);
+            _lastGameMs = clamped;
+            return clamped;
         }
 
         // The raw timer is sampled every frame, so it carries frame jitter. Round to whole hundredths
@@ -85,9 +85,9 @@ namespace FenroNor.Mod
             double cs = Math.Round(gm.GetGameTime() * 100.0, MidpointRounding.AwayFromZero);
             // Rounding is done on hundredths before scaling to milliseconds. For example, 12.3456
             // s becomes 1234.56, then 1235, then 12350 ms.
-            int cleared = cs <= 0 ? 0 : (int)Math.Min(int.MaxValue, cs * 10.0);
-            _lastGameMs = cleared;
-            return cleared;
+            int clamped = cs <= 0 ? 0 : (int)Math.Min(int.MaxValue, cs * 10.0);
+            _lastGameMs = clamped;
+            return clamped;
         }
 
         // Overwrites the run timer and the last sampled value.

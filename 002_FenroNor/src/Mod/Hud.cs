@@ -374,10 +374,10 @@ namespace FenroNor.Mod
             // RankedSolo at bit 62. The +1 keeps a finish at 0 ms apart from "not finished", which
             // packs as 0. Example: rating 1500 and a finish at 60000 ms give (1500 << 34) ^ (60001
             // << 3) = (1500 << 34) ^ 480008.
-            long hKey = (long)s.OpponentRating << 34 ^ (long)(s.OpponentFinished ? s.OpponentFinishMs + 1 : 0) << 3
+            long headerKey = (long)s.OpponentRating << 34 ^ (long)(s.OpponentFinished ? s.OpponentFinishMs + 1 : 0) << 3
                 ^ (s.Practice ? 4 : 0) ^ (s.Ranked ? 2 : 0) ^ (s.PracticeBestMs >= 0 ? 1 : 0)
                 ^ (s.RankedSolo ? 0x4000000000000000 : 0);
-            if (!_header.Is(s.OpponentName, s.PracticeBestText, hKey))
+            if (!_header.Is(s.OpponentName, s.PracticeBestText, headerKey))
             {
                 string h = s.Practice
                     ? (s.RankedSolo ? "RANKED SOLO"
@@ -385,7 +385,7 @@ namespace FenroNor.Mod
                         : "UNRANKED")
                     : "VS " + s.OpponentName.ToUpperInvariant() + "  " + s.OpponentRating + (s.Ranked ? "" : "  FRIENDLY");
                 if (s.OpponentFinished) h = s.OpponentName.ToUpperInvariant() + " FINISHED " + RaceFormat.Time(s.OpponentFinishMs, 2);
-                _header.Set(s.OpponentName, s.PracticeBestText, hKey, h);
+                _header.Set(s.OpponentName, s.PracticeBestText, headerKey, h);
             }
 
             Label(x, y, pw, 20, _header.Text, 13, oppColor, TextAlignmentOptions.Left);
@@ -802,9 +802,9 @@ namespace FenroNor.Mod
 
             // Once the hold deadline passes, the text waits on the server rather than showing a
             // negative count.
-            int left2 = Mathf.Max(0, Mathf.CeilToInt(s.HoldDeadline - Time.unscaledTime));
-            string what = left2 > 0
-                ? "The match clock is stopped. Not back within " + left2 + " s counts as a forfeit."
+            int secondsLeft = Mathf.Max(0, Mathf.CeilToInt(s.HoldDeadline - Time.unscaledTime));
+            string what = secondsLeft > 0
+                ? "The match clock is stopped. Not back within " + secondsLeft + " s counts as a forfeit."
                 : "Time is up. Waiting for the server's decision...";
             Label(left + 16, top + 92, width - 32, 22, what, 14, new Color(1, 1, 1, 0.75f), TextAlignmentOptions.Center);
         }

@@ -355,11 +355,11 @@ namespace FenroNor.Mod
                 {
                     M_Level level = info != null ? info.GetLevel() : null;
                     if (level == null || !Matches(level, DeepStorageLevels)) continue;
-                    bool loaded = false;
+                    bool hasFood = false;
                     // Inspects the live level's own spawn holders rather than the FoodLevels memo.
                     foreach (var sc in level.GetComponentsInChildren<UT_SpawnChance>(true))
-                        if (Array.IndexOf(FoodItems, BaseName(sc.gameObject.name)) >= 0) { loaded = true; break; }
-                    if (loaded)
+                        if (Array.IndexOf(FoodItems, BaseName(sc.gameObject.name)) >= 0) { hasFood = true; break; }
+                    if (hasFood)
                         Plugin.Log.LogInfo("Guarantee: the first Deep Storage level is " + level.levelName +
                             " (it has food)");
                     else

@@ -182,11 +182,11 @@ namespace FenroNor.Mod
             _nose.localPosition = new Vector3(0f, -0.02f, 0.20f);
 
             // Hands mirror the real hold points. An empty hand sits where the body hangs.
-            Vector3 saddle = new Vector3(0f, -0.62f, 0f);
+            Vector3 bodyOffset = new Vector3(0f, -0.62f, 0f);
             // An empty hand hangs at the body's height, 0.38 to the side and 0.10 forward, rotated
             // by the ghost's yaw.
-            _leftHand.position = _holdLeft ? _left : _eye + facing * (new Vector3(-0.38f, 0f, 0.10f) + saddle);
-            _rightHand.position = _holdRight ? _right : _eye + facing * (new Vector3(0.38f, 0f, 0.10f) + saddle);
+            _leftHand.position = _holdLeft ? _left : _eye + facing * (new Vector3(-0.38f, 0f, 0.10f) + bodyOffset);
+            _rightHand.position = _holdRight ? _right : _eye + facing * (new Vector3(0.38f, 0f, 0.10f) + bodyOffset);
 
             Color c = color;
             c.a = alpha;

@@ -224,17 +224,17 @@ namespace FenroNor.Mod
       if (parent == null) return "/" + t.name + "#0";
       var id = t.GetInstanceID();
       var children = parent.childCount;
-      var keyed = parent.GetInstanceID();
+      var parentId = parent.GetInstanceID();
       Siblings siblings;
       KeyValuePair<int, string> piece;
-      if (SiblingCache.TryGetValue(keyed, out siblings))
+      if (SiblingCache.TryGetValue(parentId, out siblings))
       {
         if (siblings.ChildCount == children && siblings.Pieces.TryGetValue(id, out piece) &&
             piece.Key == t.GetSiblingIndex()) return piece.Value;
       }
       else
       {
-        SiblingCache[keyed] = siblings = new Siblings();
+        SiblingCache[parentId] = siblings = new Siblings();
       }
       siblings.ChildCount = children;
       siblings.Pieces.Clear();
