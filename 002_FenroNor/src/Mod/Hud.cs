@@ -367,17 +367,17 @@ namespace FenroNor.Mod
             {
             // The header text is cached until what it shows changes.
             const float pw = 340;
-            UnityEngine.Color oppColor = s.OpponentFinished ? Behind : Dim;
+            Color oppColor = s.OpponentFinished ? Behind : Dim;
             // Packs what the header shows into one key, so the text is rebuilt only when one of
             // these changes. XOR binds looser than shift, so the parts are: rating at bit 34 and
             // up, finish time plus one at bit 3 and up, three flag bits at 4, 2 and 1, and
             // RankedSolo at bit 62. The +1 keeps a finish at 0 ms apart from "not finished", which
             // packs as 0. Example: rating 1500 and a finish at 60000 ms give (1500 << 34) ^ (60001
             // << 3) = (1500 << 34) ^ 480008.
-            long hKey = (long)s.OpponentRating << 34 ^ (long)(s.OpponentFinished ? s.OpponentFinishMs + 1 : 0) << 3
+            long headerKey = (long)s.OpponentRating << 34 ^ (long)(s.OpponentFinished ? s.OpponentFinishMs + 1 : 0) << 3
                 ^ (s.Practice ? 4 : 0) ^ (s.Ranked ? 2 : 0) ^ (s.PracticeBestMs >= 0 ? 1 : 0)
-                ^ (s.RankedSolo ? unchecked((long)0x4000000000000000) : 0);
-            if (!_header.Is(s.OpponentName, s.PracticeBestText, hKey))
+                ^ (s.RankedSolo ? 0x4000000000000000 : 0);
+            if (!_header.Is(s.OpponentName, s.PracticeBestText, headerKey))
             {
                 string h = s.Practice
                     ? (s.RankedSolo ? "RANKED SOLO"
@@ -385,7 +385,7 @@ namespace FenroNor.Mod
                         : "UNRANKED")
                     : "VS " + s.OpponentName.ToUpperInvariant() + "  " + s.OpponentRating + (s.Ranked ? "" : "  FRIENDLY");
                 if (s.OpponentFinished) h = s.OpponentName.ToUpperInvariant() + " FINISHED " + RaceFormat.Time(s.OpponentFinishMs, 2);
-                _header.Set(s.OpponentName, s.PracticeBestText, hKey, h);
+                _header.Set(s.OpponentName, s.PracticeBestText, headerKey, h);
             }
 
             Label(x, y, pw, 20, _header.Text, 13, oppColor, TextAlignmentOptions.Left);
@@ -449,7 +449,7 @@ namespace FenroNor.Mod
                 string level = GameBridge.LevelNameAhead(1);
                 SplitRecord oppAtNext = string.IsNullOrEmpty(level) ? null : s.FindOpponentAt(s.NextKey(level));
 
-                Panel(x, y, pw340(), 23, CurrentRow);
+                Panel(x, y, 340, 23, CurrentRow);
                 Label(x + 6, y, 180, 23, Labels.Short(level), 16, Color.white, TextAlignmentOptions.Left);
                 // Shown only once the clock has passed the opponent's time at this split. From
                 // then on the racer is certainly behind there, so it is always the strong red.
@@ -505,8 +505,6 @@ namespace FenroNor.Mod
                 Label(x + 6, y + 8, 140, 20, _attempt.Text, 13, Dim, TextAlignmentOptions.Left);
             }
         }
-
-        private static float pw340() { return 340f; }
 
         // Party races are won on position, so the overlay leads with it: your
         // place, then the gaps to the racers around you for a few seconds.
@@ -804,9 +802,9 @@ namespace FenroNor.Mod
 
             // Once the hold deadline passes, the text waits on the server rather than showing a
             // negative count.
-            int left2 = Mathf.Max(0, Mathf.CeilToInt(s.HoldDeadline - Time.unscaledTime));
-            string what = left2 > 0
-                ? "The match clock is stopped. Not back within " + left2 + " s counts as a forfeit."
+            int secondsLeft = Mathf.Max(0, Mathf.CeilToInt(s.HoldDeadline - Time.unscaledTime));
+            string what = secondsLeft > 0
+                ? "The match clock is stopped. Not back within " + secondsLeft + " s counts as a forfeit."
                 : "Time is up. Waiting for the server's decision...";
             Label(left + 16, top + 92, width - 32, 22, what, 14, new Color(1, 1, 1, 0.75f), TextAlignmentOptions.Center);
         }
@@ -851,7 +849,7 @@ namespace FenroNor.Mod
                     + "  " + iDistance + " m" + (iRise != 0 ? ", " + Mathf.Abs(iRise) + " m " + (iRise > 0 ? "above" : "below") : "");
             }
             string text = rival.MarkerText;
-            Color color = talking ? new Color(1f, 0.85f, 0.4f, 1f) : new Color(0.7f, 0.9f, 1f, 0.95f);
+            Color color = talking ? SpeakerLit : new Color(0.7f, 0.9f, 1f, 0.95f);
 
             // Canvas units, not screen pixels: the canvas is scaled to _vh in height.
             float scale = _vh / Screen.height;
@@ -983,18 +981,18 @@ namespace FenroNor.Mod
             }
 
             int shown = 0;
-            int maxShown = chat.Typing ? 14 : 8;
+            int maxShown = chat.Typing ? 14 : ChatBox.ShownLines;
             // Walks newest first and stops at the first line past 14 s. Lines must be stored in
             // arrival order, or newer ones behind an old one would be skipped.
             for (int i = chat.Lines.Count - 1; i >= 0 && shown < maxShown; i--)
             {
                 ChatBox.Line line = chat.Lines[i];
                 float age = now - line.At;
-                if (!chat.Typing && age > 14f) break;
+                if (!chat.Typing && age > ChatBox.LineSeconds) break;
 
                 // Each line fades over its final 1.5 s: fully visible until 12.5 s old, gone at
                 // 14. While typing, every line is fully opaque.
-                float fade = chat.Typing ? 1f : Mathf.Clamp01((14f - age) / 1.5f);
+                float fade = chat.Typing ? 1f : Mathf.Clamp01((ChatBox.LineSeconds - age) / 1.5f);
                 Color color = line.System ? Warning : Neutral;
                 color.a = fade;
                 string text = line.System ? line.Text : line.From + ": " + line.Text;

@@ -177,7 +177,7 @@ namespace FenroNor.Mod
     {
       // Rounding to whole units keeps tiny float differences from changing the seed.
       var origin = GameBridge.ToShared(level.transform.position);
-      var identity = Fnv1a.Add(2166136261u, level.levelName);
+      var identity = Fnv1a.Add(Fnv1a.Offset, level.levelName);
       identity = Fnv1a.Add(identity, Mathf.RoundToInt(origin.x));
       identity = Fnv1a.Add(identity, Mathf.RoundToInt(origin.y));
       identity = Fnv1a.Add(identity, Mathf.RoundToInt(origin.z));
@@ -224,17 +224,17 @@ namespace FenroNor.Mod
       if (parent == null) return "/" + t.name + "#0";
       var id = t.GetInstanceID();
       var children = parent.childCount;
-      var keyed = parent.GetInstanceID();
+      var parentId = parent.GetInstanceID();
       Siblings siblings;
       KeyValuePair<int, string> piece;
-      if (SiblingCache.TryGetValue(keyed, out siblings))
+      if (SiblingCache.TryGetValue(parentId, out siblings))
       {
         if (siblings.ChildCount == children && siblings.Pieces.TryGetValue(id, out piece) &&
             piece.Key == t.GetSiblingIndex()) return piece.Value;
       }
       else
       {
-        SiblingCache[keyed] = siblings = new Siblings();
+        SiblingCache[parentId] = siblings = new Siblings();
       }
       siblings.ChildCount = children;
       siblings.Pieces.Clear();
