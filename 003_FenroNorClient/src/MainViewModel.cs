@@ -1591,9 +1591,9 @@ namespace FenroNor.Client
                 var peer = _voice.Peer(sender);
                 if (peer == null) continue;
                 speakingNames.Add(peer.Name);
-                // 0xFF is a peer without a racer slot, such as a lobby member outside the match,
+                // NoRacer is a peer without a racer slot, such as a lobby member outside the match,
                 // so it has no position in the game.
-                if (peer.Racer != 0xFF) speakingRacers.Add(peer.Racer);
+                if (peer.Racer != VoicePeer.NoRacer) speakingRacers.Add(peer.Racer);
             }
             foreach (var row in LobbyMembers)
                 row.Speaking = speakingNames.Contains(row.PlainName ?? "") ||

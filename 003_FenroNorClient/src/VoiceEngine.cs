@@ -53,7 +53,7 @@ internal sealed class VoiceEngine : IDisposable
     // Capture → transmit. Touched only on the capture thread.
     private WaveInEvent? _wave;
     private IOpusEncoder? _encoder;
-    private readonly short[] _frame = new short[960];
+    private readonly short[] _frame = new short[VoiceWire.FrameSamples];
     private int _frameFill;
     private uint _seq;
     private long _gateOpenUntil;
@@ -318,7 +318,7 @@ internal sealed class VoiceEngine : IDisposable
 
             try
             {
-                _encoder = OpusCodecFactory.CreateEncoder(48000, 1,
+                _encoder = OpusCodecFactory.CreateEncoder(VoiceWire.SampleRate, 1,
                     Concentus.Enums.OpusApplication.OPUS_APPLICATION_VOIP);
                 _encoder.Bitrate = 24000; // plenty for mono speech
                 _encoder.UseInbandFEC = true;           // lets the far end repair a dropped packet
@@ -329,7 +329,7 @@ internal sealed class VoiceEngine : IDisposable
                 {
                     // 48 kHz mono: Opus native rate, and one channel is all
                     // voice needs — stereo would only double the bandwidth.
-                    WaveFormat = new WaveFormat(48000, 16, 1),
+                    WaveFormat = new WaveFormat(VoiceWire.SampleRate, 16, 1),
                     BufferMilliseconds = 20,
                     NumberOfBuffers = 4,
                     DeviceNumber = DeviceNumber(device),
@@ -345,7 +345,7 @@ internal sealed class VoiceEngine : IDisposable
 
             try
             {
-                var mixer = new MixingSampleProvider(WaveFormat.CreateIeeeFloatWaveFormat(48000, 2))
+                var mixer = new MixingSampleProvider(WaveFormat.CreateIeeeFloatWaveFormat(VoiceWire.SampleRate, 2))
                 {
                     ReadFully = true, // keep the clock even in silence or the output stutters
                 };
@@ -416,7 +416,7 @@ internal sealed class VoiceEngine : IDisposable
             // Each sample is built from two little-endian bytes; the cast to short restores the
             // sign.
             _frame[_frameFill++] = (short)(e.Buffer[2 * i] | (e.Buffer[2 * i + 1] << 8));
-            if (_frameFill == 960)
+            if (_frameFill == VoiceWire.FrameSamples)
             {
                 _frameFill = 0;
                 // _frameFill is reset before ProcessFrame runs, so an exception or early return
@@ -468,20 +468,20 @@ internal sealed class VoiceEngine : IDisposable
         if (!talking || !_connected) return;
 
         // 400 bytes is ample for one 20 ms frame at this bitrate.
-        var buf = new byte[400];
+        var buf = new byte[VoiceWire.MaxOpusBytes];
         int len;
-        try { len = _encoder!.Encode(_frame, 960, buf, buf.Length); }
+        try { len = _encoder!.Encode(_frame, VoiceWire.FrameSamples, buf, buf.Length); }
         catch (Exception) { return; }
         if (len <= 0) return;
         // _seq only counts speech frames that were actually sent. Gaps from silence therefore
         // don't read as losses at the far end, beyond the resync window.
-        Send(1, _seq++, buf.AsSpan(0, len)); // 1: speech
+        Send(VoiceWire.KindAudio, _seq++, buf.AsSpan(0, len));
     }
 
     /// <summary>Whether a virtual key is currently held — for push to talk.</summary>
     private static bool KeyHeld(int key) => (GetAsyncKeyState(key) & 0x8000) != 0;
 
-    private void SendKeepAlive() => Send(2, 0, ReadOnlySpan<byte>.Empty); // 2: keep-alive
+    private void SendKeepAlive() => Send(VoiceWire.KindKeepAlive, 0, ReadOnlySpan<byte>.Empty);
 
     private void Send(byte kind, uint seq, ReadOnlySpan<byte> opus)
     {
@@ -520,7 +520,7 @@ internal sealed class VoiceEngine : IDisposable
             if (!VoiceWire.TryHeader(data, data.Length, out byte kind, out ulong low, out ulong counter)) continue;
             // Only relayed audio (3) plays; the server's own packets are
             // keep-alive answers.
-            if (kind != 3) continue;
+            if (kind != VoiceWire.KindRelay) continue;
             var link = _link;
             if (link is null) continue;
             if (!VoiceWire.TryOpen(link.Key, data, data.Length, false, out var body)) continue;
@@ -572,7 +572,7 @@ internal sealed class VoiceEngine : IDisposable
         var me = _listener;
         if (me is null) return;
         if (!_peers.TryGetValue(id, out var peer)) return;
-        if (peer.Racer == 255) return; // a coach has no body
+        if (peer.Racer == VoicePeer.NoRacer) return; // a coach has no body
 
         // A listener position more than three seconds old is stale —
         // play centred rather than from where the player last was.
@@ -642,9 +642,9 @@ internal sealed class VoiceEngine : IDisposable
         private readonly ushort _id = id;
         public long LastHeard;
 
-        public WaveFormat WaveFormat { get; } = WaveFormat.CreateIeeeFloatWaveFormat(48000, 2);
+        public WaveFormat WaveFormat { get; } = WaveFormat.CreateIeeeFloatWaveFormat(VoiceWire.SampleRate, 2);
 
-        private readonly IOpusDecoder _decoder = OpusCodecFactory.CreateDecoder(48000, 1);
+        private readonly IOpusDecoder _decoder = OpusCodecFactory.CreateDecoder(VoiceWire.SampleRate, 1);
         private readonly SortedDictionary<uint, byte[]> _pending = new();
         private readonly Queue<float[]> _frames = new();
         private readonly object _lock = new();
@@ -705,12 +705,12 @@ internal sealed class VoiceEngine : IDisposable
 
         private void Decode(byte[]? data)
         {
-            var pcm = new float[960];
+            var pcm = new float[VoiceWire.FrameSamples];
             try
             {
                 int n = data is null
-                    ? _decoder.Decode(ReadOnlySpan<byte>.Empty, pcm, 960, false)
-                    : _decoder.Decode(data, pcm, 960, false);
+                    ? _decoder.Decode(ReadOnlySpan<byte>.Empty, pcm, VoiceWire.FrameSamples, false)
+                    : _decoder.Decode(data, pcm, VoiceWire.FrameSamples, false);
                 // When the decoder returns no samples, nothing is queued and that frame is lost.
                 // _next has still advanced, so the sequence keeps moving.
                 if (n <= 0) return;
