@@ -566,7 +566,6 @@ namespace FenroNor.Client
             BoardRows.Clear();
             foreach (var row in page.Rows)
             {
-                var captured = row;
                 var board = page.Board;
                 BoardRows.Add(new BoardRowModel
                 {
@@ -580,8 +579,8 @@ namespace FenroNor.Client
                     Brush = row.You ? Theme.Good : row.Rank <= 3 ? Theme.Warn : Theme.Accent,
                     CanPlay = row.Replay,
                     PlayCommand = new RelayCommand(
-                        () => RequestReplay(board, captured),
-                        () => captured.Replay && !_matchActive && _replayWanted == null),
+                        () => RequestReplay(board, row),
+                        () => row.Replay && !_matchActive && _replayWanted == null),
                 });
             }
             RaiseBoard();
@@ -775,7 +774,6 @@ namespace FenroNor.Client
             ReplayRows.Clear();
             foreach (var saved in _replays.Skip(_replayOffset).Take(ReplayPageRows))
             {
-                var captured = saved;
                 var run = saved.Run;
                 string bans = run.Bans != null && run.Bans.Count > 0
                     ? $"  -  BANS: {string.Join(", ", run.Bans.Select(RaceFormat.ItemLabel)).ToUpperInvariant()}" : "";
@@ -787,9 +785,9 @@ namespace FenroNor.Client
                     Detail = $"{KindText(run.Kind)}{(string.IsNullOrEmpty(run.Version) ? "" : $" {run.Version}")}  -  " +
                         $"{RulesText.Describe(run.Rules).ToUpperInvariant()}{bans}",
                     PlayCommand = new RelayCommand(
-                        () => RunAgainst(captured.Run, "your saved run"),
+                        () => RunAgainst(saved.Run, "your saved run"),
                         () => !_matchActive && _phase != ClientPhase.InMatch),
-                    DeleteCommand = new RelayCommand(() => DeleteReplay(captured), null),
+                    DeleteCommand = new RelayCommand(() => DeleteReplay(saved), null),
                 });
             }
             Raise(nameof(ReplayRangeText));
@@ -3463,7 +3461,6 @@ namespace FenroNor.Client
             ModRows.Clear();
             foreach (var row in page.Rows)
             {
-                var captured = row;
                 var where = row.Yours ? "IN YOUR GAME" : "";
                 if (_modsManager && row.Players > 0)
                     where += $"{(where.Length > 0 ? "  -  " : "")}{row.Players} ONLINE";
@@ -3477,7 +3474,7 @@ namespace FenroNor.Client
                     Where = where,
                     CanMark = _modsManager,
                     MarkText = row.Approved ? "UNAPPROVE" : "APPROVE",
-                    MarkCommand = new RelayCommand(() => MarkMod(captured), () => _modsManager && _link == LinkState.Connected),
+                    MarkCommand = new RelayCommand(() => MarkMod(row), () => _modsManager && _link == LinkState.Connected),
                 });
             }
             ModsStatus = page.Total != 0 ? ""

@@ -134,5 +134,5 @@ internal sealed class RulesModel : ObservableObject
     // Unticking a mode's radio button does not change the mode; raising the property
     // again on a later dispatcher turn sets the button back to the model's value.
     private void Later(string name) =>
-        System.Windows.Application.Current?.Dispatcher.BeginInvoke(new Action(() => Raise(name)));
+        System.Windows.Application.Current?.Dispatcher.BeginInvoke(() => Raise(name));
 }

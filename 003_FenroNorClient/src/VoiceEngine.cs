@@ -283,7 +283,7 @@ internal sealed class VoiceEngine : IDisposable
     }
 
     /// <summary>Another racer's position, keyed by racer id.</summary>
-    public void SetSource(OpponentState s) => _sources[(byte)s.Racer] = new[] { s.X, s.Y, s.Z };
+    public void SetSource(OpponentState s) => _sources[s.Racer] = new[] { s.X, s.Y, s.Z };
 
     /// <summary>Forget everyone's position — a new round, or leaving the field.</summary>
     public void ClearPositions()
@@ -397,10 +397,8 @@ internal sealed class VoiceEngine : IDisposable
     private static int DeviceNumber(string name)
     {
         if (string.IsNullOrEmpty(name)) return -1;
-        var devices = Devices();
-        var i = devices.IndexOf(name);
         // IndexOf returns -1 for an unknown name, and that is what selects the default device.
-        return i;
+        return Devices().IndexOf(name);
     }
 
     // ---- transmit -------------------------------------------------------
