@@ -33,7 +33,7 @@ internal sealed class VoiceEngine : IDisposable
     private const double FullVolumeMeters = 3;
 
     private readonly Action<string> _log;
-    private readonly object _gate = new();
+    private readonly object _lock = new();
     private readonly object _audioLock = new(); // open/close the devices atomically
 
     // Settings are read from both the UI thread and the capture callback.
@@ -129,10 +129,10 @@ internal sealed class VoiceEngine : IDisposable
     /// </summary>
     public string Device
     {
-        get { lock (_gate) return _device; }
+        get { lock (_lock) return _device; }
         set
         {
-            lock (_gate)
+            lock (_lock)
             {
                 if (_device == (value ?? "")) return;
                 _device = value ?? "";
@@ -144,7 +144,7 @@ internal sealed class VoiceEngine : IDisposable
     /// <summary>Who not to hear, by name — the mute buttons.</summary>
     public void SetMuted(IEnumerable<string> names)
     {
-        lock (_gate)
+        lock (_lock)
         {
             _muted.Clear();
             foreach (var n in names) _muted.Add(n);
@@ -181,7 +181,7 @@ internal sealed class VoiceEngine : IDisposable
     public List<ushort> Speaking()
     {
         var now = Environment.TickCount64;
-        lock (_gate)
+        lock (_lock)
             return _speakers.Where(p => now - p.Value.LastHeard < 300).Select(p => p.Key).ToList();
     }
 
@@ -218,7 +218,7 @@ internal sealed class VoiceEngine : IDisposable
             // A new link resets both counters, so sealing and replay checks start from zero on
             // each side.
             Interlocked.Exchange(ref _counter, 0);
-            lock (_gate) _lastRelayCounter = 0; // a new connection restarts the relays' sequence space
+            lock (_lock) _lastRelayCounter = 0; // a new connection restarts the relays' sequence space
             _rangeMeters = hello.RangeMeters;
             _link = new Link { Udp = udp, Key = hello.Key, Token = hello.Token };
             _connected = true;
@@ -261,7 +261,7 @@ internal sealed class VoiceEngine : IDisposable
         var now = peers.Peers.ToDictionary(p => p.VoiceId, p => p);
         _peers = now;
         var gone = new List<Speaker>();
-        lock (_gate)
+        lock (_lock)
         {
             foreach (var id in _speakers.Keys.Where(id => !now.ContainsKey(id)).ToList())
             {
@@ -269,7 +269,7 @@ internal sealed class VoiceEngine : IDisposable
                 _speakers.Remove(id);
             }
         }
-        // Mixer inputs are removed outside _gate; the mixer has its own locking and is read on the
+        // Mixer inputs are removed outside _lock; the mixer has its own locking and is read on the
         // output thread.
         if (_mixer is { } mixer)
             foreach (var speaker in gone) mixer.RemoveMixerInput(speaker);
@@ -302,7 +302,7 @@ internal sealed class VoiceEngine : IDisposable
     {
         string device;
         List<Speaker> speakers;
-        lock (_gate)
+        lock (_lock)
         {
             device = _device;
             speakers = _speakers.Values.ToList();
@@ -532,7 +532,7 @@ internal sealed class VoiceEngine : IDisposable
 
             Speaker? speaker;
             bool isNew = false;
-            lock (_gate)
+            lock (_lock)
             {
                 // Drop anything not strictly newer than the last relayed
                 // packet, not just duplicates.
