@@ -3,7 +3,6 @@
  * on the window drags it.
  */
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Input;
 
 namespace FenroNor.Client;

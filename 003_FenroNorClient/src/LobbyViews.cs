@@ -1,9 +1,5 @@
-using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Threading;
-using NAudio.Wave;
-using FenroNor.Protocol;
 
 namespace FenroNor.Client;
 

@@ -4,7 +4,6 @@
  * notice version; closing without confirming shows it again at the next start.
  */
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Input;
 
 namespace FenroNor.Client;

@@ -6,8 +6,6 @@
  */
 using System.Windows;
 using System.Windows.Input;
-using System.Windows.Media.Animation;
-using FenroNor.Protocol;
 
 namespace FenroNor.Client;
 
